@@ -86,14 +86,13 @@ namespace FENBEVO.IDBModel.Storage
             var members = GetMemberDict(accessor, t);
             if (members.TryGetValue(propName, out var res))
                 return res;
-            // Non-exact matching accepts a key only when each name contains the other, which only
-            // equal names satisfy.
+            // Non-exact matching accepts a key when either name contains the other.
             if (!exactMatch)
             {
                 foreach (var item in members)
                 {
                     var key = item.Key;
-                    if (key.Contains(propName) && propName.Contains(key))
+                    if (key.Contains(propName) || propName.Contains(key))
                     {
                         return item.Value;
                     }
