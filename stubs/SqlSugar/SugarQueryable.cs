@@ -29,10 +29,14 @@ namespace SqlSugar
                 + $"({string.Join(", ", columns.Select(c => SqlSugarClient.Quote(c.Name)))}) "
                 + $"VALUES ({string.Join(", ", columns.Select((c, i) => "$p" + i))})";
             var rows = 0;
-            foreach (var entity in m_entities)
+            using (var cmd = m_client.Command(sql, new object[columns.Count]))
             {
-                using (var cmd = m_client.Command(sql, columns.Select(c => c.GetValue(entity)).ToArray()))
+                foreach (var entity in m_entities)
+                {
+                    for (int i = 0; i < columns.Count; i++)
+                        cmd.Parameters[i].Value = columns[i].GetValue(entity) ?? DBNull.Value;
                     rows += cmd.ExecuteNonQuery();
+                }
             }
             return rows;
         }
