@@ -9,7 +9,7 @@ namespace FENBEVO.IDBModel.Storage
 {
     public class ObjectReflectionEmit : ObjectReflectionBase
     {
-        private static readonly Hashtable m_memberCache = new Hashtable();
+        private static readonly Hashtable m_memberCache = Hashtable.Synchronized(new Hashtable());
 
         /// <summary>
         /// Member lists are cached per type for the process lifetime, shared by all instances.
@@ -20,8 +20,8 @@ namespace FENBEVO.IDBModel.Storage
             if (res == null)
             {
                 res = accessor.GetMembers().ToDictionary(c => c.Name);
-                // Add throws if another thread cached the same type between the lookup and here.
-                m_memberCache.Add(t, res);
+                // Another thread may have cached the same type since the lookup; its list is equal.
+                m_memberCache[t] = res;
             }
             return res;
         }

@@ -341,16 +341,25 @@ namespace FENBEVO.IDBModel.Storage
                 };
             }
             var db = GetSqlClient(dbFile, configSvr);
-            // Table mappings must be registered before InitTables, so tables get the pluralised
-            // names.
-            SetTables(db, createDB);
-            if (createDB)
+            try
             {
-                db.DbMaintenance.CreateDatabase();
-                if (HasEntityTypes())
+                // Table mappings must be registered before InitTables, so tables get the pluralised
+                // names.
+                SetTables(db, createDB);
+                if (createDB)
                 {
-                    db.CodeFirst.InitTables(m_types);
+                    db.DbMaintenance.CreateDatabase();
+                    if (HasEntityTypes())
+                    {
+                        db.CodeFirst.InitTables(m_types);
+                    }
                 }
+            }
+            catch
+            {
+                // No adapter is returned on failure, so its client would never be disposed.
+                db.Dispose();
+                throw;
             }
             m_sql = db;
         }

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Xunit;
 
 namespace FENBEVO.IDBModel.Tests
@@ -35,6 +36,11 @@ namespace FENBEVO.IDBModel.Tests
     }
 
     public class Orphan : IDBEntity
+    {
+        public int Id { get; set; }
+    }
+
+    public class Probe<T>
     {
         public int Id { get; set; }
     }
@@ -242,6 +248,30 @@ namespace FENBEVO.IDBModel.Tests
             Assert.Equal(9.0, reflection.GetValue(beam, "Length"));
             Assert.True(reflection.HasProperty(typeof(Beam), "Len", false));
             Assert.False(reflection.HasProperty(typeof(Beam), "Len", true));
+
+            // Threads that meet a type for the first time together must each get its members.
+            var probes = typeof(object).Assembly.GetExportedTypes().Where(t => t.IsClass && !t.ContainsGenericParameters)
+                .Select(t => typeof(Probe<>).MakeGenericType(t)).ToArray();
+            var barrier = new Barrier(8);
+            Exception error = null;
+            var threads = Enumerable.Range(0, 8).Select(_ => new Thread(() =>
+            {
+                foreach (var t in probes)
+                {
+                    barrier.SignalAndWait();
+                    try
+                    {
+                        reflection.HasProperty(t, "Id", true);
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ex;
+                    }
+                }
+            })).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+            Assert.Null(error);
         }
     }
 }
