@@ -51,9 +51,7 @@ namespace FENBEVO.IDBModel.Storage
             var members = GetMemberDict(accessor, t);
             foreach (var item in objProps)
             {
-                var key = item.Key;
-                var val = item.Value;
-                SetValue(obj, accessor, members, key, val);
+                SetValue(obj, accessor, members, item.Key, item.Value);
             }
             return obj;
         }
@@ -68,8 +66,7 @@ namespace FENBEVO.IDBModel.Storage
             {
                 // Database values arrive in basic types and must be converted to the member's
                 // declared type first.
-                var tmp = ConvertType(mem.Type, val);
-                accessor[obj, key] = tmp;
+                accessor[obj, key] = ConvertType(mem.Type, val);
                 return true;
             }
             return false;
