@@ -47,10 +47,9 @@ namespace FENBEVO.IDBModel.Storage
                 }
                 catch
                 {
-                    ;
                 }
             }
-            return new FENBEVO.IDBModel.Abstractions.ObjectReflection();
+            return new ObjectReflection();
         }
 
         public static void GCCollect()
