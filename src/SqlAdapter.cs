@@ -212,18 +212,18 @@ namespace FENBEVO.IDBModel.Storage
             {
                 var tableName = tableItem.Key;
                 var tableProps = tableItem.Value;
-                var hasAllColums = true;
+                var hasAllColumns = true;
                 foreach (var prop in nonIgnoreProps)
                 {
                     // Column names are compared ignoring case; a table with extra columns still
                     // matches.
                     if (!tableProps.Contains(prop, StringComparer.OrdinalIgnoreCase))
                     {
-                        hasAllColums = false;
+                        hasAllColumns = false;
                         break;
                     }
                 }
-                if (hasAllColums)
+                if (hasAllColumns)
                 {
                     var rows = GetFromTable(tableName)
                         .Select(c => (IDictionary<string, object>)c).ToList();
